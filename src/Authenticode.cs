@@ -114,6 +114,9 @@ namespace CodeSigning
         [DllImport("NCrypt.dll")]
         private static extern int NCryptFreeObject(IntPtr objectHandle);
 
+        [DllImport("Advapi32.dll", SetLastError = true)]
+        private static extern bool CryptReleaseContext(IntPtr provider, uint flags);
+
         /// <summary>
         /// hashAlgorithm and timestampHashAlgorithm take 0, 2 or 3, and any other value keeps the
         /// default set below. Every failure, including native errors, is rethrown as a plain
@@ -149,8 +152,8 @@ namespace CodeSigning
             IntPtr signatureInfo = IntPtr.Zero;
             IntPtr providerInfo = IntPtr.Zero;
             IntPtr certContext = IntPtr.Zero;
-            // Strings and nested structs are tracked here. Only the four top-level pointers are
-            // passed to FreeStructure in finally.
+            // Strings and nested structs are tracked here and freed in finally, after the four
+            // top-level pointers are passed to FreeStructure.
             List<IntPtr> allocations = new List<IntPtr>();
             // Default ALG_ID used when hashAlgorithm matches no case below.
             uint hashAlgorithmId = 32780;
@@ -220,6 +223,8 @@ namespace CodeSigning
                 Authenticode.FreeStructure(subjectInfo, typeof(Authenticode.SubjectInfo));
                 Authenticode.FreeStructure(signatureInfo, typeof(Authenticode.SignOptions));
                 Authenticode.FreeStructure(providerInfo, typeof(Authenticode.KeyContainer));
+                foreach (IntPtr allocation in allocations)
+                    Marshal.FreeHGlobal(allocation);
                 if (certContext != IntPtr.Zero)
                 {
                     try
@@ -381,18 +386,19 @@ namespace CodeSigning
 
         /// <summary>
         /// Returns zero on any failure, and every exception is swallowed. The key handle is freed
-        /// only when CryptAcquireCertificatePrivateKey says the caller owns it.
+        /// only when CryptAcquireCertificatePrivateKey says the caller owns it: a CNG key with
+        /// NCryptFreeObject, a CAPI provider with CryptReleaseContext.
         /// </summary>
         private static IntPtr CreateNCryptProviderInfo(X509Certificate2 certificate, List<IntPtr> allocations)
         {
             IntPtr keyHandle = IntPtr.Zero;
             bool callerFreeKey = false;
+            uint keySpec = 0U;
             try
             {
                 IntPtr handle = certificate.Handle;
                 if (handle == IntPtr.Zero)
                     return IntPtr.Zero;
-                uint keySpec;
                 if (!Authenticode.CryptAcquireCertificatePrivateKey(handle, AllowNCryptKeyFlag | PreferNCryptKeyFlag, IntPtr.Zero, out keyHandle, out keySpec, out callerFreeKey) || keyHandle == IntPtr.Zero)
                     return IntPtr.Zero;
                 // Only CNG keys are read here. A CAPI handle falls through to the fallbacks in
@@ -411,7 +417,12 @@ namespace CodeSigning
             finally
             {
                 if (callerFreeKey && keyHandle != IntPtr.Zero)
-                    Authenticode.NCryptFreeObject(keyHandle);
+                {
+                    if (keySpec == NCryptKeySpec)
+                        Authenticode.NCryptFreeObject(keyHandle);
+                    else
+                        Authenticode.CryptReleaseContext(keyHandle, 0U);
+                }
             }
             return IntPtr.Zero;
         }

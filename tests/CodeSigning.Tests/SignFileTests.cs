@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
@@ -49,6 +50,28 @@ namespace CodeSigning.Tests {
       AssertRejected<Exception>(program, TestFiles.CreateCertificate("CN=Not in the store", 30));
       AssertRejected<Exception>(text, certificate);
     }
+
+    [Fact]
+    public void SigningFreesItsNativeMemory() {
+      X509Certificate2 certificate = TestFiles.CreateCertificate("CN=Not in the store", 30);
+      string program = this.files.CopyOfProgram("program.dll");
+      Action sign = () => Assert.ThrowsAny<Exception>(() => Authenticode.SignFile(program, certificate, null, false, true, "Test Tool", "https://example.test/tool", 1, 1, false));
+      sign();
+      long before = (long)mallinfo2().InUse;
+      for (int i = 0; i < 5000; i++)
+        sign();
+      // Each call allocates some 400 bytes of native strings and structs, all to be freed again;
+      // the tests that run beside this one leave far less than the limit.
+      Assert.InRange((long)mallinfo2().InUse - before, long.MinValue, 500000);
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MallocInfo {
+      public UIntPtr Arena, Chunks, FastChunks, MappedChunks, MappedBytes, Unused, FastBytes, InUse, Free, Top;
+    }
+
+    [DllImport("libc")]
+    private static extern MallocInfo mallinfo2();
 
     private static void AssertRejected<T>(string path, X509Certificate2 certificate) where T : Exception {
       byte[] before = File.ReadAllBytes(path);
