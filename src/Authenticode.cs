@@ -453,8 +453,8 @@ namespace CodeSigning
             {
                 Size = (uint)Marshal.SizeOf(typeof(KeyContainer)),
                 ProviderType = providerType,
-                Flags = keySpec,
-                KeyNumber = keyChoice,
+                KeySpec = keySpec,
+                KeyChoice = keyChoice,
                 ProviderName = hglobalUni1,
                 KeyName = new KeyContainer.KeyUnion()
                 {
@@ -467,8 +467,8 @@ namespace CodeSigning
         }
         private static IntPtr CreateSubjectInfo(string filePath, List<IntPtr> allocations)
         {
-            // A zeroed uint is allocated as the Data field. Flags 1 selects the file-info form of
-            // the union.
+            // A zeroed uint is allocated as the Data field. SubjectChoice 1 selects the file-info form
+            // of the union.
             IntPtr hglobal1 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
             allocations.Add(hglobal1);
             Marshal.WriteInt32(hglobal1, 0);
@@ -477,7 +477,7 @@ namespace CodeSigning
             CryptProviderInfo fileInfo = new CryptProviderInfo()
             {
                 Size = (uint)Marshal.SizeOf(typeof(CryptProviderInfo)),
-                ContainerName = hglobalUni,
+                FileName = hglobalUni,
                 Reserved = IntPtr.Zero
             };
             IntPtr hglobal2 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CryptProviderInfo)));
@@ -487,7 +487,7 @@ namespace CodeSigning
             {
                 Size = (uint)Marshal.SizeOf(typeof(SubjectInfo)),
                 Data = hglobal1,
-                Flags = 1U,
+                SubjectChoice = 1U,
                 Subject = new SubjectInfo.SubjectUnion()
                 {
                     Pointer = hglobal2
@@ -538,14 +538,14 @@ namespace CodeSigning
             SignOptions options = new SignOptions()
             {
                 Size = (uint)Marshal.SizeOf(typeof(SignOptions)),
-                Flags = hashAlgorithmId,
-                Options = 0U,
-                Extra = IntPtr.Zero,
+                HashAlgorithmId = hashAlgorithmId,
+                AttributeChoice = 0U,
+                Attributes = IntPtr.Zero,
                 Callback = IntPtr.Zero,
                 Context = IntPtr.Zero
             };
             // The description attributes are attached only when both the description and the link
-            // are non-empty. Options 1 marks Extra as holding them.
+            // are non-empty. AttributeChoice 1 marks Attributes as holding them.
             if (includeDescription && !string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(info))
             {
                 IntPtr hglobalUni1 = Marshal.StringToHGlobalUni(name);
@@ -555,16 +555,16 @@ namespace CodeSigning
                 TimeStampInfo attributes = new TimeStampInfo()
                 {
                     Size = (uint)Marshal.SizeOf(typeof(TimeStampInfo)),
-                    IsUrl = false,
-                    UseAuthenticode = true,
-                    Url = hglobalUni1,
-                    Description = hglobalUni2
+                    Commercial = false,
+                    Individual = true,
+                    Description = hglobalUni1,
+                    DescriptionUrl = hglobalUni2
                 };
                 IntPtr hglobal = Marshal.AllocHGlobal(Marshal.SizeOf<TimeStampInfo>(attributes));
                 allocations.Add(hglobal);
                 Marshal.StructureToPtr<TimeStampInfo>(attributes, hglobal, false);
-                options.Options = 1U;
-                options.Extra = hglobal;
+                options.AttributeChoice = 1U;
+                options.Attributes = hglobal;
             }
             IntPtr hglobal1 = Marshal.AllocHGlobal(Marshal.SizeOf<SignOptions>(options));
             Marshal.StructureToPtr<SignOptions>(options, hglobal1, false);
@@ -677,7 +677,7 @@ namespace CodeSigning
         private struct SubjectInfo {
             public uint Size;
             public IntPtr Data;
-            public uint Flags;
+            public uint SubjectChoice;
             public SubjectInfo.SubjectUnion Subject;
 
             [StructLayout(LayoutKind.Explicit)]
@@ -691,9 +691,9 @@ namespace CodeSigning
 
         private struct SignOptions {
             public uint Size;
-            public uint Flags;
-            public uint Options;
-            public IntPtr Extra;
+            public uint HashAlgorithmId;
+            public uint AttributeChoice;
+            public IntPtr Attributes;
             public IntPtr Callback;
             public IntPtr Context;
         }
@@ -709,8 +709,8 @@ namespace CodeSigning
             public uint Size;
             public IntPtr ProviderName;
             public uint ProviderType;
-            public uint Flags;
-            public uint KeyNumber;
+            public uint KeySpec;
+            public uint KeyChoice;
             public KeyContainer.KeyUnion KeyName;
 
             [StructLayout(LayoutKind.Explicit)]
@@ -741,7 +741,7 @@ namespace CodeSigning
 
         private struct CryptProviderInfo {
             public uint Size;
-            public IntPtr ContainerName;
+            public IntPtr FileName;
             public IntPtr Reserved;
         }
 
@@ -753,10 +753,10 @@ namespace CodeSigning
 
         private struct TimeStampInfo {
             public uint Size;
-            public bool IsUrl;
-            public bool UseAuthenticode;
-            public IntPtr Url;
+            public bool Commercial;
+            public bool Individual;
             public IntPtr Description;
+            public IntPtr DescriptionUrl;
         }
     }
 }
