@@ -431,12 +431,12 @@ namespace CodeSigning
         {
             // The first call passes a null buffer to get the size in bytes. The second call fills
             // a buffer of that size.
-            if (Authenticode.NCryptGetProperty(keyHandle, property, (byte[])null, 0, out int num, 0) != 0 || num <= 0)
+            if (Authenticode.NCryptGetProperty(keyHandle, property, (byte[])null, 0, out int size, 0) != 0 || size <= 0)
                 return (string)null;
-            byte[] numArray = new byte[num];
+            byte[] buffer = new byte[size];
             // The property is a UTF-16 string ending in a terminator, which TrimEnd removes. For
             // example, 8 bytes decode to 4 characters, and the last one is the terminator.
-            return Authenticode.NCryptGetProperty(keyHandle, property, numArray, numArray.Length, out num, 0) != 0 ? (string)null : Encoding.Unicode.GetString(numArray).TrimEnd(new char[1]);
+            return Authenticode.NCryptGetProperty(keyHandle, property, buffer, buffer.Length, out size, 0) != 0 ? (string)null : Encoding.Unicode.GetString(buffer).TrimEnd(new char[1]);
         }
 
         /// <summary>
@@ -445,57 +445,57 @@ namespace CodeSigning
         /// </summary>
         private static IntPtr CreateKeyContainer(string providerName, string keyName, uint providerType, uint keySpec, uint keyChoice, List<IntPtr> allocations)
         {
-            IntPtr hglobalUni1 = Marshal.StringToHGlobalUni(providerName);
-            IntPtr hglobalUni2 = Marshal.StringToHGlobalUni(keyName);
-            allocations.Add(hglobalUni1);
-            allocations.Add(hglobalUni2);
+            IntPtr providerNamePointer = Marshal.StringToHGlobalUni(providerName);
+            IntPtr keyNamePointer = Marshal.StringToHGlobalUni(keyName);
+            allocations.Add(providerNamePointer);
+            allocations.Add(keyNamePointer);
             KeyContainer container = new KeyContainer()
             {
                 Size = (uint)Marshal.SizeOf(typeof(KeyContainer)),
                 ProviderType = providerType,
                 KeySpec = keySpec,
                 KeyChoice = keyChoice,
-                ProviderName = hglobalUni1,
+                ProviderName = providerNamePointer,
                 KeyName = new KeyContainer.KeyUnion()
                 {
-                    Pointer = hglobalUni2
+                    Pointer = keyNamePointer
                 }
             };
-            IntPtr hglobal = Marshal.AllocHGlobal(Marshal.SizeOf<KeyContainer>(container));
-            Marshal.StructureToPtr<KeyContainer>(container, hglobal, false);
-            return hglobal;
+            IntPtr containerPointer = Marshal.AllocHGlobal(Marshal.SizeOf<KeyContainer>(container));
+            Marshal.StructureToPtr<KeyContainer>(container, containerPointer, false);
+            return containerPointer;
         }
         private static IntPtr CreateSubjectInfo(string filePath, List<IntPtr> allocations)
         {
             // A zeroed uint is allocated as the Data field. SubjectChoice 1 selects the file-info form
             // of the union.
-            IntPtr hglobal1 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
-            allocations.Add(hglobal1);
-            Marshal.WriteInt32(hglobal1, 0);
-            IntPtr hglobalUni = Marshal.StringToHGlobalUni(filePath);
-            allocations.Add(hglobalUni);
+            IntPtr dataPointer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
+            allocations.Add(dataPointer);
+            Marshal.WriteInt32(dataPointer, 0);
+            IntPtr fileNamePointer = Marshal.StringToHGlobalUni(filePath);
+            allocations.Add(fileNamePointer);
             CryptProviderInfo fileInfo = new CryptProviderInfo()
             {
                 Size = (uint)Marshal.SizeOf(typeof(CryptProviderInfo)),
-                FileName = hglobalUni,
+                FileName = fileNamePointer,
                 Reserved = IntPtr.Zero
             };
-            IntPtr hglobal2 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CryptProviderInfo)));
-            allocations.Add(hglobal2);
-            Marshal.StructureToPtr<CryptProviderInfo>(fileInfo, hglobal2, false);
+            IntPtr fileInfoPointer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CryptProviderInfo)));
+            allocations.Add(fileInfoPointer);
+            Marshal.StructureToPtr<CryptProviderInfo>(fileInfo, fileInfoPointer, false);
             SubjectInfo subject = new SubjectInfo()
             {
                 Size = (uint)Marshal.SizeOf(typeof(SubjectInfo)),
-                Data = hglobal1,
+                Data = dataPointer,
                 SubjectChoice = 1U,
                 Subject = new SubjectInfo.SubjectUnion()
                 {
-                    Pointer = hglobal2
+                    Pointer = fileInfoPointer
                 }
             };
-            IntPtr hglobal3 = Marshal.AllocHGlobal(Marshal.SizeOf<SubjectInfo>(subject));
-            Marshal.StructureToPtr<SubjectInfo>(subject, hglobal3, false);
-            return hglobal3;
+            IntPtr subjectPointer = Marshal.AllocHGlobal(Marshal.SizeOf<SubjectInfo>(subject));
+            Marshal.StructureToPtr<SubjectInfo>(subject, subjectPointer, false);
+            return subjectPointer;
         }
         private static IntPtr CreateSignerCert(
           X509Certificate2 certificate,
@@ -516,22 +516,22 @@ namespace CodeSigning
                 Encoding = 2U,
                 Store = IntPtr.Zero
             };
-            IntPtr hglobal1 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CertificateBlobInfo)));
-            allocations.Add(hglobal1);
-            Marshal.StructureToPtr<CertificateBlobInfo>(blobInfo, hglobal1, false);
+            IntPtr blobInfoPointer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CertificateBlobInfo)));
+            allocations.Add(blobInfoPointer);
+            Marshal.StructureToPtr<CertificateBlobInfo>(blobInfo, blobInfoPointer, false);
             SignerParams signerParams = new SignerParams()
             {
                 Size = (uint)Marshal.SizeOf(typeof(SignerParams)),
                 Version = 2U,
                 Subject = new SignerParams.SignerUnion()
                 {
-                    Value = hglobal1
+                    Value = blobInfoPointer
                 },
                 Reserved = IntPtr.Zero
             };
-            IntPtr hglobal2 = Marshal.AllocHGlobal(Marshal.SizeOf<SignerParams>(signerParams));
-            Marshal.StructureToPtr<SignerParams>(signerParams, hglobal2, false);
-            return hglobal2;
+            IntPtr signerParamsPointer = Marshal.AllocHGlobal(Marshal.SizeOf<SignerParams>(signerParams));
+            Marshal.StructureToPtr<SignerParams>(signerParams, signerParamsPointer, false);
+            return signerParamsPointer;
         }
         private static IntPtr CreateSignatureInfo(bool includeDescription, string name, string info, uint hashAlgorithmId, List<IntPtr> allocations)
         {
@@ -548,36 +548,36 @@ namespace CodeSigning
             // are non-empty. AttributeChoice 1 marks Attributes as holding them.
             if (includeDescription && !string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(info))
             {
-                IntPtr hglobalUni1 = Marshal.StringToHGlobalUni(name);
-                IntPtr hglobalUni2 = Marshal.StringToHGlobalUni(info);
-                allocations.Add(hglobalUni1);
-                allocations.Add(hglobalUni2);
+                IntPtr descriptionPointer = Marshal.StringToHGlobalUni(name);
+                IntPtr descriptionUrlPointer = Marshal.StringToHGlobalUni(info);
+                allocations.Add(descriptionPointer);
+                allocations.Add(descriptionUrlPointer);
                 TimeStampInfo attributes = new TimeStampInfo()
                 {
                     Size = (uint)Marshal.SizeOf(typeof(TimeStampInfo)),
                     Commercial = false,
                     Individual = true,
-                    Description = hglobalUni1,
-                    DescriptionUrl = hglobalUni2
+                    Description = descriptionPointer,
+                    DescriptionUrl = descriptionUrlPointer
                 };
-                IntPtr hglobal = Marshal.AllocHGlobal(Marshal.SizeOf<TimeStampInfo>(attributes));
-                allocations.Add(hglobal);
-                Marshal.StructureToPtr<TimeStampInfo>(attributes, hglobal, false);
+                IntPtr attributesPointer = Marshal.AllocHGlobal(Marshal.SizeOf<TimeStampInfo>(attributes));
+                allocations.Add(attributesPointer);
+                Marshal.StructureToPtr<TimeStampInfo>(attributes, attributesPointer, false);
                 options.AttributeChoice = 1U;
-                options.Attributes = hglobal;
+                options.Attributes = attributesPointer;
             }
-            IntPtr hglobal1 = Marshal.AllocHGlobal(Marshal.SizeOf<SignOptions>(options));
-            Marshal.StructureToPtr<SignOptions>(options, hglobal1, false);
-            return hglobal1;
+            IntPtr optionsPointer = Marshal.AllocHGlobal(Marshal.SizeOf<SignOptions>(options));
+            Marshal.StructureToPtr<SignOptions>(options, optionsPointer, false);
+            return optionsPointer;
         }
         /// <summary>
         /// Used only on the older path, after a successful sign.
         /// </summary>
         private static void TimeStamp(IntPtr subjectInfo, string timestampUrl)
         {
-            int num = Authenticode.SignerTimeStamp(subjectInfo, timestampUrl, IntPtr.Zero, IntPtr.Zero);
-            if (num != 0)
-                throw new Exception(string.Format(Messages.Q(), (object)num, (object)Authenticode.GetErrorMessage(num)));
+            int result = Authenticode.SignerTimeStamp(subjectInfo, timestampUrl, IntPtr.Zero, IntPtr.Zero);
+            if (result != 0)
+                throw new Exception(string.Format(Messages.Q(), (object)result, (object)Authenticode.GetErrorMessage(result)));
         }
 
         private static string GetErrorMessage(int hresult) {
