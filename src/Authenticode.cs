@@ -146,7 +146,7 @@ namespace CodeSigning
             // leaves nothing to free.
             if ((File.GetAttributes(filePath) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
                 throw new IOException(Messages.F() + filePath);
-            string errorMessage = (string)null;
+            string errorMessage = null;
             IntPtr signerCert = IntPtr.Zero;
             IntPtr subjectInfo = IntPtr.Zero;
             IntPtr signatureInfo = IntPtr.Zero;
@@ -249,7 +249,7 @@ namespace CodeSigning
         {
             if (string.IsNullOrEmpty(subject))
                 throw new ArgumentException(Messages.J(), Messages.j());
-            X509Store x509Store = (X509Store)null;
+            X509Store x509Store = null;
             try
             {
                 x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
@@ -268,7 +268,7 @@ namespace CodeSigning
                 // If none of them has a key, the first match is returned.
                 if (certificate2Collection.Count > 1)
                 {
-                    X509Certificate2 best = (X509Certificate2)null;
+                    X509Certificate2 best = null;
                     foreach (X509Certificate2 x509Certificate2 in certificate2Collection)
                     {
                         if (x509Certificate2.HasPrivateKey && (best == null || x509Certificate2.NotAfter > best.NotAfter))
@@ -291,7 +291,7 @@ namespace CodeSigning
             // Separator characters are removed and the result is uppercased, so thumbprints copied
             // in different formats match.
             thumbprint = thumbprint.Replace(Messages.M(), Messages.m()).Replace(Messages.N(), Messages.m()).Replace(Messages.n(), Messages.m()).ToUpperInvariant();
-            X509Store x509Store = (X509Store)null;
+            X509Store x509Store = null;
             try
             {
                 x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
@@ -320,7 +320,7 @@ namespace CodeSigning
         /// </summary>
         private static void FreeStructure(IntPtr pointer, Type structureType)
         {
-            if (!(pointer != IntPtr.Zero))
+            if (pointer == IntPtr.Zero)
                 return;
             try
             {
@@ -431,12 +431,12 @@ namespace CodeSigning
         {
             // The first call passes a null buffer to get the size in bytes. The second call fills
             // a buffer of that size.
-            if (Authenticode.NCryptGetProperty(keyHandle, property, (byte[])null, 0, out int size, 0) != 0 || size <= 0)
-                return (string)null;
+            if (Authenticode.NCryptGetProperty(keyHandle, property, null, 0, out int size, 0) != 0 || size <= 0)
+                return null;
             byte[] buffer = new byte[size];
             // The property is a UTF-16 string ending in a terminator, which TrimEnd removes. For
             // example, 8 bytes decode to 4 characters, and the last one is the terminator.
-            return Authenticode.NCryptGetProperty(keyHandle, property, buffer, buffer.Length, out size, 0) != 0 ? (string)null : Encoding.Unicode.GetString(buffer).TrimEnd(new char[1]);
+            return Authenticode.NCryptGetProperty(keyHandle, property, buffer, buffer.Length, out size, 0) != 0 ? null : Encoding.Unicode.GetString(buffer).TrimEnd('\0');
         }
 
         /// <summary>
@@ -661,7 +661,7 @@ namespace CodeSigning
             IntPtr ppSignContext = IntPtr.Zero;
             // The timestamp URL is passed as null here. The timestamp is added in a separate
             // SignerTimeStamp call.
-            int result = Authenticode.SignerSignEx(0, subjectInfo, signerCert, signatureInfo, providerInfo, (string)null, IntPtr.Zero, IntPtr.Zero, out ppSignContext);
+            int result = Authenticode.SignerSignEx(0, subjectInfo, signerCert, signatureInfo, providerInfo, null, IntPtr.Zero, IntPtr.Zero, out ppSignContext);
             if (ppSignContext != IntPtr.Zero)
                 Authenticode.SignerFreeSignerContext(ppSignContext);
             if (result == 0 && !string.IsNullOrEmpty(timestampUrl))

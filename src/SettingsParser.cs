@@ -15,7 +15,7 @@ namespace CodeSigning {
       this.values = new StringDictionary();
       Regex splitter = new Regex(Messages.A(), RegexOptions.IgnoreCase | RegexOptions.Compiled);
       Regex remover = new Regex(Messages.a(), RegexOptions.IgnoreCase | RegexOptions.Compiled);
-      string currentKey = (string) null;
+      string currentKey = null;
       foreach (string arg in args) {
         string[] parts = splitter.Split(arg, 3);
         switch (parts.Length) {
@@ -27,7 +27,7 @@ namespace CodeSigning {
                 parts[0] = remover.Replace(parts[0], Messages.B());
                 this.values.Add(currentKey, parts[0]);
               }
-              currentKey = (string) null;
+              currentKey = null;
             }
             break;
           case 2:
@@ -45,7 +45,7 @@ namespace CodeSigning {
               parts[2] = remover.Replace(parts[2], Messages.B());
               this.values.Add(currentKey, parts[2]);
             }
-            currentKey = (string) null;
+            currentKey = null;
             break;
         }
       }
